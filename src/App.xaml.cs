@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BigAssistant
+{
+    public partial class App : Application
+    {
+    }
+}
