@@ -25,7 +25,7 @@ namespace BigAssistant
         /// <returns></returns>
         public static string GetAccessToken(string clientId, string clientSecret)
         {
-            String authHost = "https://aip.baidubce.com/oauth/2.0/token";
+            String authHost = (Environment.GetEnvironmentVariable("AIP_HOST") ?? "https://aip.baidubce.com") + "/oauth/2.0/token";
             HttpClient client = new HttpClient();
             List<KeyValuePair<string, string>> paraList = new List<KeyValuePair<string, string>>();
             paraList.Add(new KeyValuePair<string, string>("grant_type", "client_credentials"));

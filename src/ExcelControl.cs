@@ -29,10 +29,10 @@ namespace BigAssistant
         bool HaveNew { get; set; }
         /// <summary>
         /// Each header in row 0 is identified by the text of its cell comment, not its visible
-        /// text; -1 means not yet found. The dictionary is static, so indexes found in one workbook
-        /// carry over to the next.
+        /// text; -1 means not yet found. Each instance starts its own, so a workbook never sees
+        /// another's columns.
         /// </summary>
-        private static readonly Dictionary<string, int> KeyIndex = new Dictionary<string, int>(10)
+        private readonly Dictionary<string, int> KeyIndex = new Dictionary<string, int>(10)
         {
             { "Name", -1  },
             { "Today", -1 },

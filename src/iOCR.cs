@@ -18,7 +18,7 @@ namespace BigAssistant
             Encoding encoding = Encoding.UTF8;
 
             // Uses the token held in configure["Token"]; it is never refreshed here.
-            string url = "https://aip.baidubce.com/rest/2.0/solution/v1/iocr/recognise/finance?access_token=" + configure["Token"];
+            string url = (System.Environment.GetEnvironmentVariable("AIP_HOST") ?? "https://aip.baidubce.com") + "/rest/2.0/solution/v1/iocr/recognise/finance?access_token=" + configure["Token"];
 
             HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(url);
             wr.Method = "post";
