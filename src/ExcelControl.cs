@@ -170,9 +170,17 @@ namespace BigAssistant
                         }
                         else
                         {
-                            // A repeated name deletes its row by shifting the rows below up one; i
-                            // is stepped back so the shifted row is read next.
-                            Sheet.ShiftRows(i+1, Sheet.LastRowNum, -1);
+                            // A repeated name deletes its row by shifting the rows below up one, or
+                            // by removing it when it is the last; i is stepped back so the shifted
+                            // row is read next.
+                            if (i < Sheet.LastRowNum)
+                            {
+                                Sheet.ShiftRows(i+1, Sheet.LastRowNum, -1);
+                            }
+                            else
+                            {
+                                Sheet.RemoveRow(Sheet.GetRow(i));
+                            }
                             i--;
                         }
                     }

@@ -28,11 +28,11 @@ namespace BigAssistant.Tests
         }
 
         [Fact]
-        public void RepeatedNameRowIsRemoved()
+        public void RepeatedNameRowsAreRemovedInsideAndAtEnd()
         {
             string path = Workbook(sheet =>
             {
-                string[] names = { "Alice", "Bob", "Alice", "Carol" };
+                string[] names = { "Alice", "Bob", "Alice", "Carol", "Bob" };
                 for (int i = 0; i < names.Length; i++)
                 {
                     (sheet.GetRow(i + 1) ?? sheet.CreateRow(i + 1)).CreateCell(0).SetCellValue(names[i]);
