@@ -35,6 +35,8 @@ namespace BigAssistant
             // Blocks on .Result, so a caller on the UI thread waits for the whole round trip.
             HttpResponseMessage response = client.PostAsync(authHost, new FormUrlEncodedContent(paraList)).Result;
             string result = response.Content.ReadAsStringAsync().Result;
+            response.Dispose();
+            client.Dispose();
             // Returns the raw JSON body, which may be an error object instead of a token.
             return result;
         }

@@ -190,8 +190,8 @@ namespace BigAssistant
 
         void ReadStyle()
         {
-            // Falls back to the header cell's style when row 1 has no name cell.
-            ICell cell = Sheet.GetRow(1).GetCell(KeyIndex["Name"]) ?? Sheet.GetRow(0).GetCell(KeyIndex["Name"]);
+            // Falls back to the header cell's style when row 1 is missing or has no name cell.
+            ICell cell = Sheet.GetRow(1)?.GetCell(KeyIndex["Name"]) ?? Sheet.GetRow(0).GetCell(KeyIndex["Name"]);
             if (cell != null)
             {
                 Style = cell.CellStyle;
@@ -406,6 +406,11 @@ namespace BigAssistant
         {
             foreach (var item in Member)
             {
+                // A member with no score this run keeps its stored total.
+                if (item.Value.Total == -1)
+                {
+                    continue;
+                }
                 var cel = Sheet.GetRow(item.Value.RowIndex).GetCell(KeyIndex["Total"]) ?? Sheet.GetRow(item.Value.RowIndex).CreateCell(KeyIndex["Total"]);
                 cel.SetCellValue(item.Value.Total);
                 if (Style != null)

@@ -17,6 +17,7 @@ namespace BigAssistant
                 MemoryStream ms = new MemoryStream();
                 // Re-encodes as JPEG whatever the source format.
                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Dispose();
                 byte[] arr = new byte[ms.Length];
                 ms.Position = 0;
                 ms.Read(arr, 0, (int)ms.Length);

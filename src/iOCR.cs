@@ -33,7 +33,11 @@ namespace BigAssistant
             wr.ContentLength = buffer.Length;
             Stream stream = wr.GetRequestStream();
             stream.Write(buffer, 0, buffer.Length);
-            return new StreamReader(((HttpWebResponse)wr.GetResponse()).GetResponseStream(), Encoding.UTF8).ReadToEnd();
+            stream.Close();
+            using (HttpWebResponse response = (HttpWebResponse)wr.GetResponse())
+            {
+                return new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+            }
         }
     }
 }

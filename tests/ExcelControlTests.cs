@@ -2,6 +2,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace BigAssistant.Tests
@@ -54,6 +55,28 @@ namespace BigAssistant.Tests
             var error = Assert.Throws<Exception>(() => new ExcelControl(path));
 
             Assert.Equal("Error : Lack of Keyword \"Sun.\"", error.Message);
+        }
+
+        [Fact]
+        public void HeaderOnlySheetLoads()
+        {
+            var excel = new ExcelControl(Workbook(sheet => sheet.RemoveRow(sheet.GetRow(1))));
+
+            Assert.Equal(0, excel.Sheet.LastRowNum);
+        }
+
+        [Fact]
+        public void MemberWithoutScoreKeepsStoredTotal()
+        {
+            var excel = new ExcelControl(Workbook(sheet =>
+            {
+                sheet.GetRow(1).CreateCell(0).SetCellValue("Alice");
+                sheet.GetRow(1).CreateCell(2).SetCellValue(50);
+            }));
+
+            typeof(ExcelControl).GetMethod("ScoreUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(excel, null);
+
+            Assert.Equal(50, excel.Sheet.GetRow(1).GetCell(2).NumericCellValue);
         }
     }
 }
