@@ -2,12 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Web;
-using NPOI.SS.Formula.Functions;
-using static NPOI.HSSF.Util.HSSFColor;
-using NPOI.SS.Util;
-using System.Drawing.Imaging;
-using System.Windows.Documents;
 
 namespace BigAssistant
 {

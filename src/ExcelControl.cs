@@ -5,12 +5,9 @@ using System.IO;
 using System;
 using System.Windows.Controls;
 using NPOI.XSSF.UserModel;
-using System.Linq;
 using static BigAssistant.MainWindow;
 using NPOI.SS.Util;
 using Newtonsoft.Json;
-using NPOI;
-using System.Web;
 
 namespace BigAssistant
 {
