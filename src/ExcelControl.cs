@@ -138,11 +138,11 @@ namespace BigAssistant
         }
         void CheckKey()
         {
-            foreach (var supplicant in KeyIndex)
+            foreach (var item in KeyIndex)
             {
-                if (supplicant.Value == -1)
+                if (item.Value == -1)
                 {
-                    throw new Exception("Error : Lack of Keyword \"" + supplicant.Key + "\"");
+                    throw new Exception("Error : Lack of Keyword \"" + item.Key + "\"");
                 }
             }
         }
