@@ -432,11 +432,11 @@ namespace BigAssistant
 
         void FormulaUpdate()
         {
-            int t = KeyIndex["Today"];
+            int today = KeyIndex["Today"];
             int total = KeyIndex["Total"];
-            int Summary = KeyIndex[Week[ScreenshotDay]];
+            int day = KeyIndex[Week[ScreenshotDay]];
             // Column letter from index, e.g. index 3 gives 'D'; valid only for columns A to Z.
-            char TodayC = (char)(Summary + 65);
+            char TodayC = (char)(day + 65);
             char totalC = (char)(total + 65);
             if (ScreenshotDay != 1)
             {
@@ -451,19 +451,18 @@ namespace BigAssistant
                 }
                 foreach (var item in Member.Values)
                 {
-                    var index = item.RowIndex;
-                    int _target = index;
-                    int target = _target + 1;
+                    int rowIndex = item.RowIndex;
+                    int target = rowIndex + 1;
                     // Builds a subtraction, e.g. Total in C, Mon. in D, Tue. in E on Wednesday
                     // with row 5 gives "C5-E5-D5".
                     string sum = string.Join(target + "-", list.ToArray()) + target;
-                    var cell = Sheet.GetRow(_target).GetCell(Summary) ?? Sheet.GetRow(_target).CreateCell(Summary);
+                    var cell = Sheet.GetRow(rowIndex).GetCell(day) ?? Sheet.GetRow(rowIndex).CreateCell(day);
                     cell.SetCellFormula(sum);
                     if (Style != null)
                     {
                         cell.CellStyle = Style;
                     }
-                    cell = Sheet.GetRow(_target).GetCell(t) ?? Sheet.GetRow(_target).CreateCell(t);
+                    cell = Sheet.GetRow(rowIndex).GetCell(today) ?? Sheet.GetRow(rowIndex).CreateCell(today);
                     cell.SetCellFormula(TodayC.ToString() + target);
                     if (Style != null)
                     {
@@ -471,7 +470,7 @@ namespace BigAssistant
                     }
                     // The previous day's formula is turned into a stored number so it no longer
                     // depends on Total.
-                    cell = Sheet.GetRow(_target).GetCell(Lastday);
+                    cell = Sheet.GetRow(rowIndex).GetCell(Lastday);
                     if (cell != null && cell.CellType == CellType.Formula)
                     {
                         cell.SetCellType(CellType.Numeric);
@@ -486,17 +485,16 @@ namespace BigAssistant
             {
                 foreach (var item in Member.Values)
                 {
-                    var index = item.RowIndex;
-                    int _target = index;
-                    int target = _target + 1;
+                    int rowIndex = item.RowIndex;
+                    int target = rowIndex + 1;
                     string sum = totalC.ToString() + target;
-                    var cell = Sheet.GetRow(_target).GetCell(Summary) ?? Sheet.GetRow(_target).CreateCell(Summary);
+                    var cell = Sheet.GetRow(rowIndex).GetCell(day) ?? Sheet.GetRow(rowIndex).CreateCell(day);
                     cell.SetCellFormula(sum);
                     if (Style != null)
                     {
                         cell.CellStyle = Style;
                     }
-                    cell = Sheet.GetRow(_target).GetCell(t) ?? Sheet.GetRow(_target).CreateCell(t);
+                    cell = Sheet.GetRow(rowIndex).GetCell(today) ?? Sheet.GetRow(rowIndex).CreateCell(today);
                     cell.SetCellFormula(TodayC + target.ToString());
                     if (Style != null)
                     {
