@@ -205,7 +205,7 @@ namespace BigAssistant
         public void DataIOCR(ListBox Print)
         {
             List<string> list = new List<string>(20);
-            HashSet<string> @set = new HashSet<string>();
+            HashSet<string> seenNames = new HashSet<string>();
             var files = Folder.GetFiles();
             for (int index = 0; index < files.Length; index++)
             {
@@ -221,7 +221,7 @@ namespace BigAssistant
                     }));
                     continue;
                 }
-                DataUpdate(result, @set);
+                DataUpdate(result, seenNames);
             }
             if (DebugFlag)
             {
@@ -234,28 +234,28 @@ namespace BigAssistant
         /// Reads items in pairs: an item whose text splits on "收集度" into non-blank names, then the
         /// next item, which holds matching scores separated by "分".
         /// </summary>
-        void DataUpdate(IOCRresult iOCRresult,HashSet<string> @set)
+        void DataUpdate(IOCRresult iOCRresult,HashSet<string> seenNames)
         {
-            bool Name = false;
-            string[] stringArray = { "" };
-            string[] stringScore = { "" };
+            bool haveNames = false;
+            string[] names = { "" };
+            string[] scores = { "" };
             foreach (var item in iOCRresult.data.ret)
             {
-                if (Name)
+                if (haveNames)
                 {
-                    Name = false;
-                    stringScore = item.word.Split(sScore, StringSplitOptions.RemoveEmptyEntries);
+                    haveNames = false;
+                    scores = item.word.Split(sScore, StringSplitOptions.RemoveEmptyEntries);
                     // Pairs names and scores by position; extra entries on either side are
                     // dropped.
-                    int minLength = Math.Min(stringArray.Length, stringScore.Length);
+                    int minLength = Math.Min(names.Length, scores.Length);
                     for (int i = 0; i < minLength; i++)
                     {
-                        string key = stringArray[i];
+                        string key = names[i];
                         // The set spans all files, so a name seen in an earlier screenshot keeps
                         // its first score.
-                        if (key != "" && @set.Add(key))
+                        if (key != "" && seenNames.Add(key))
                         {
-                            if (int.TryParse(stringScore[i].Trim(), out int total))
+                            if (int.TryParse(scores[i].Trim(), out int total))
                             {
                                 if (Member.ContainsKey(key))
                                 {
@@ -286,17 +286,17 @@ namespace BigAssistant
                     continue;
                 }
 
-                stringArray = item.word.Split(sCollection, StringSplitOptions.RemoveEmptyEntries);
-                for (int i = 0; i < stringArray.Length; i++)
+                names = item.word.Split(sCollection, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < names.Length; i++)
                 {
                     // Trims digits and spaces from both ends of each name.
-                    stringArray[i] = stringArray[i].Trim(sNumber);
+                    names[i] = names[i].Trim(sNumber);
                 }
-                foreach (var str in stringArray)
+                foreach (var str in names)
                 {
-                    // Assignment inside the test: Name becomes true when any name fragment is
+                    // Assignment inside the test: haveNames becomes true when any name fragment is
                     // non-blank.
-                    if (Name = str != "")
+                    if (haveNames = str != "")
                     {
                         break;
                     }
