@@ -15,8 +15,6 @@ namespace BigAssistant
         {
             string image = ImageUtils.ImgToBase64String(Imagefilename);
 
-            Encoding encoding = Encoding.UTF8;
-
             // Uses the token held in configure["Token"]; it is never refreshed here.
             string url = (System.Environment.GetEnvironmentVariable("AIP_HOST") ?? "https://aip.baidubce.com") + "/rest/2.0/solution/v1/iocr/recognise/finance?access_token=" + configure["Token"];
 
@@ -26,9 +24,9 @@ namespace BigAssistant
             wr.KeepAlive = true;
             // The image is URL-encoded because Base64 contains '+', '/' and '='; the template sign
             // is sent as is.
-            string i = "templateSign=" + configure["TemplateSign"] + "&image=" + HttpUtility.UrlEncode(image);
+            string body = "templateSign=" + configure["TemplateSign"] + "&image=" + HttpUtility.UrlEncode(image);
 
-            byte[] buffer = encoding.GetBytes(i);
+            byte[] buffer = Encoding.UTF8.GetBytes(body);
             // ContentLength must match the encoded bytes exactly.
             wr.ContentLength = buffer.Length;
             Stream stream = wr.GetRequestStream();
