@@ -68,18 +68,18 @@ namespace BigAssistant
         Dictionary<string, (int RowIndex, int Total)> Member = new Dictionary<string, (int, int)>(80);
         public ExcelControl(string fileName)
         {
-            Generate(fileName, fileName, "Score");
+            Load(fileName, fileName, "Score");
         }
         public ExcelControl(string inputPath, string outputPath)
         {
-            Generate(inputPath, outputPath, "Score");
+            Load(inputPath, outputPath, "Score");
         }
         public ExcelControl(string inputPath, string outputPath, string sheetName)
         {
-            Generate(inputPath, outputPath, sheetName);
+            Load(inputPath, outputPath, sheetName);
         }
 
-        void Generate(string inputPath, string outputPath,string sheetName)
+        void Load(string inputPath, string outputPath,string sheetName)
         {
             InputPath = inputPath;
             OutputPath = outputPath;
