@@ -423,9 +423,9 @@ namespace BigAssistant
         /// </summary>
         void ScoreClear()
         {
-            foreach (var key in new Dictionary<string, (int, int)>(Member))
+            foreach (var item in new Dictionary<string, (int RowIndex, int Total)>(Member))
             {
-                Member[key.Key] = (key.Value.Item1, -1);
+                Member[item.Key] = (item.Value.RowIndex, -1);
             }
         }
 
