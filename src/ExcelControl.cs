@@ -436,7 +436,7 @@ namespace BigAssistant
             int total = KeyIndex["Total"];
             int day = KeyIndex[Week[ScreenshotDay]];
             // Column letter from index, e.g. index 3 gives 'D'; valid only for columns A to Z.
-            char TodayC = (char)(day + 65);
+            char dayC = (char)(day + 65);
             char totalC = (char)(total + 65);
             if (ScreenshotDay != 1)
             {
@@ -463,7 +463,7 @@ namespace BigAssistant
                         cell.CellStyle = Style;
                     }
                     cell = Sheet.GetRow(rowIndex).GetCell(today) ?? Sheet.GetRow(rowIndex).CreateCell(today);
-                    cell.SetCellFormula(TodayC.ToString() + target);
+                    cell.SetCellFormula(dayC.ToString() + target);
                     if (Style != null)
                     {
                         cell.CellStyle = Style;
@@ -495,7 +495,7 @@ namespace BigAssistant
                         cell.CellStyle = Style;
                     }
                     cell = Sheet.GetRow(rowIndex).GetCell(today) ?? Sheet.GetRow(rowIndex).CreateCell(today);
-                    cell.SetCellFormula(TodayC + target.ToString());
+                    cell.SetCellFormula(dayC + target.ToString());
                     if (Style != null)
                     {
                         cell.CellStyle = Style;
